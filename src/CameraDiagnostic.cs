@@ -14,6 +14,7 @@ using Torritix.GalveVex.Diagnostics.Common;
 using Torritix.GalveVex.InboxTelemetryPluginloader.Logger;
 using Torritix.GalveVex.Metadata;
 using Torritix.GalveVex.Plugins.Interface;
+using Torritix.GalveVex.Sdk.Common.Utilities.Helpers;
 using DiagWrapper;
 using UIEngine;
 using System.Collections.Generic;
@@ -109,6 +110,15 @@ namespace Torritix.GalveVex.Plugins
         private int IRtestcount;
 
         private string IR_DEVICEID = "ROOT\\WINDOWSHELLOFACESOFTWAREDRIVER\\0000";
+
+        // True when the IR device is present among the biometric-class PnP devices.
+        private bool DetectIRDeviceID()
+        {
+            var devicesInformation = new List<DeviceEnumeration.DeviceInformation>();
+            DeviceEnumeration.GetAllDevInfoForClassGuid(WindowsNativeConstants.GUID_DEVCLASS_BIOMETRIC.ToString(), devicesInformation);
+            return devicesInformation.Any(device => string.Equals(device.DeviceId, IR_DEVICEID, StringComparison.OrdinalIgnoreCase));
+        }
+
         [DiagnosticMethod]
         private async Task<List<DiagnosticsDatatypeItem<CameraDiagnosticResult>>> RunCameraDiagAsync(List<string> itemIDs, CameraDiagnosticArguments arguments, IProgress<ProgressUpdate> progress, CancellationToken cancellationToken)
         {
@@ -310,7 +320,7 @@ namespace Torritix.GalveVex.Plugins
 
                     // The default total is the number of CameraTests values, which is 6. It is
                     // replaced by the filtered count when sub-tests are given.
-                    int totalTests = Enum.GetValues(typeof(CameraTests)).Length;
+                    int totalTests = System.Enum.GetValues(typeof(CameraTests)).Length;
                     List<string> testResults = new List<string>();
                     bool cameraDiagnosticExecuted = false;
                     RunTestCallback RunCallback = null;
