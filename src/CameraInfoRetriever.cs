@@ -349,7 +349,7 @@ namespace Torritix.GalveVex.Plugins
                 };
                 camData.Info = new CameraDeviceInfo()
                 {
-                    Name = driverObj.Description,
+                    Name = driverObj.Name,
                     Description = "Camera",
                     HardwareID = hardwareID,
                     DeviceLocator = deviceLocator,
