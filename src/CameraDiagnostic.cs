@@ -455,11 +455,9 @@ namespace Torritix.GalveVex.Plugins
                                 }
                             }
 
-                            // Completion is tied to the test whose SubTestId equals totalTests.
-                            // When SubTests narrows the list, totalTests becomes the filtered
-                            // count, so whether this matches depends on which enum values remain,
-                            // not on the position in the list.
-                            if (diagnosticInfo.SubTestId == totalTests
+                            // Completion is tied to the position of the test: the test whose
+                            // position equals totalTests, also when SubTests narrows the list.
+                            if (currentCompletedTests == totalTests
                                 && (deviceIndex < totalDeviceCount || progressData.OverallProgress == 100))
                             {
                                 progressData.IsDiagnosticCompleted = true;
