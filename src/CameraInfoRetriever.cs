@@ -192,7 +192,7 @@ namespace Torritix.GalveVex.Plugins
 
         /// <summary>
         /// Maps "Webcam_" plus instance id to "instanceId:index"; when an id repeats, both entries
-        /// are renamed with their location suffix.
+        /// are renamed with their location suffix, unless both share one location.
         /// </summary>
         public Dictionary<string, string> GetCameraDeviceIds()
         {
@@ -212,7 +212,7 @@ namespace Torritix.GalveVex.Plugins
                     // device order changes.
                     var indexValue = $"{dev.DeviceInstanceId}:{i}";
 
-                    if (!deviceIds.ContainsKey(defaultIndex))
+                    if (!locationIds.ContainsKey(defaultIndex))
                     {
                         deviceIds.Add(defaultIndex, indexValue);
                         locationIds.Add(defaultIndex, $"{curentLocation}:{i}");
@@ -226,9 +226,10 @@ namespace Torritix.GalveVex.Plugins
                         deviceIds.Add(locationedIndex, locationedValue);
 
                         // Only the first occurrence's key is removed and re-added with its stored
-                        // location; locationIds keeps the unsuffixed key, so a third duplicate
-                        // re-enters this branch.
-                        if (locationIds.TryGetValue(defaultIndex, out string oldLocation))
+                        // location, once, and only when that location differs from this one's;
+                        // locationIds keeps the unsuffixed key, so a third duplicate re-enters
+                        // this branch.
+                        if (locationIds.TryGetValue(defaultIndex, out string oldLocation) && !deviceIds.ContainsKey(defaultIndex + "_" + oldLocation.Split(':')[0]))
                         {
                             deviceIds.Remove(defaultIndex);
 

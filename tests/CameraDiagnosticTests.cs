@@ -75,6 +75,10 @@ public class CameraDiagnosticTests
         var itemIds = new CameraDiagnostic(null).GetItemIds(CameraDiagnosticInfo.Guid);
 
         Assert.Equal(["Webcam_" + WebcamId, "Webcam_" + CameraId + "_Back", "Webcam_" + CameraId + "_Front"], itemIds.Order(StringComparer.Ordinal));
+
+        // Two endpoints at one panel: the first keeps the plain key, and no camera is lost.
+        Machine.Current = Machine.Current with { VideoCaptures = [new(CameraId, "Front camera", Panel.Front), new(CameraId, "Other camera", Panel.Front), new(WebcamId, "Webcam", null)] };
+        Assert.Equal(["Webcam_" + WebcamId, "Webcam_" + CameraId, "Webcam_" + CameraId + "_Front"], new CameraDiagnostic(null).GetItemIds(CameraDiagnosticInfo.Guid).Order(StringComparer.Ordinal));
     }
 
     [Fact]
