@@ -348,13 +348,12 @@ namespace Torritix.GalveVex.Plugins
                             foreach (var subTestInfo in arguments.SubTests)
                             {
                                 string testStatusKey = string.Empty;
-                                // This match is case-sensitive, unlike the case-insensitive filter
-                                // above. A key that differs only in case is both kept for running
-                                // and reported here as not supported.
-                                if (!diagnositics.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                // This match is case-insensitive, like the filter above, so a kept
+                                // key is not also reported as not supported.
+                                if (!diagnositics.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
                                     _log.Debug($"{nameof(CameraDiagnostic)}:DiagTestKey from wrapper:" + subTestInfo.Key);
-                                    if (diagnositicsFullList.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                    if (diagnositicsFullList.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                     {
                                         // A sub-test key that exists in the full list but not in
                                         // this device's list is the IR capture test. It is
@@ -391,12 +390,12 @@ namespace Torritix.GalveVex.Plugins
                             progress?.Report(progressData.Clone());
 
                             // After cancellation, each remaining test is marked ERROR without
-                            // being run. The statusCode from the previous test is still added to
-                            // testResults below.
+                            // being run, and ERROR is what is added to testResults below.
                             if (cancellationToken.IsCancellationRequested)
                             {
                                 progressData.Result = ResultType.ERROR;
                                 progressData.ResultKey = BaseDiagnostic.GetMappedResultKey(progressData.Result);
+                                statusCode = progressData.ResultKey;
                             }
                             else
                             {
@@ -406,7 +405,7 @@ namespace Torritix.GalveVex.Plugins
                                 {
                                     if (arguments.SubTests?.Count > 0)
                                     {
-                                        SubTestInfo subTestInfo = arguments.SubTests?.SingleOrDefault(x => x.Key == diagnosticInfo.DiagTestKey);
+                                        SubTestInfo subTestInfo = arguments.SubTests?.SingleOrDefault(x => string.Equals(x.Key, diagnosticInfo.DiagTestKey, StringComparison.OrdinalIgnoreCase));
 
                                         if (diagnosticInfo.DiagTestKey.Equals("idiag.camera.test.ircapturetest"))
                                         {
@@ -463,9 +462,7 @@ namespace Torritix.GalveVex.Plugins
                                 progressData.IsDiagnosticCompleted = true;
                             }
 
-                            // statusCode keeps its last value between tests, so a skipped test
-                            // repeats the previous code. Before the first completed test it is
-                            // empty.
+                            // statusCode is the status of this test, or ERROR for a skipped one.
                             testResults.Add(statusCode);
                             failureCodes.AddRange(await _uiEngineInterfaceProxy.GetTestErrorCodes() ?? new List<string>());
                             progress?.Report(progressData.Clone());

@@ -195,12 +195,13 @@ public class CameraDiagnosticTests
         Machine.Current = OneCamera();
         using var cancellation = new CancellationTokenSource();
 
-        var (_, uiEngine, recorder) = await Run(onReport: update => { if (update.Progress == 100) cancellation.Cancel(); }, cancellationToken: cancellation.Token);
+        var (results, uiEngine, recorder) = await Run(onReport: update => { if (update.Progress == 100) cancellation.Cancel(); }, cancellationToken: cancellation.Token);
 
         Assert.Single(uiEngine.Invocations);
         Assert.Equal(["CaptureTo File Test", "Luminance Depth Test", "RGB Color Depth Test", "Edge Detection Test"],
             recorder.Updates.Where(update => update.Result == ResultType.ERROR).Select(update => update.TestName).Distinct());
         Assert.True(recorder.Updates[^1].IsDiagnosticCompleted);
+        Assert.Equal(("ERROR", false), (results[0].Data.OverallResult.ResultString, results[0].Data.OverallResult.Result));
     }
 
     [Fact]
