@@ -71,7 +71,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the Camera Telemetry Data Collection.");
+                _log.Error(CameraDiagnostic.CollectErrorMessage);
                 _log.Debug(ex, nameof(CollectData));
             }
             return new List<CommodityDataCommonFormat>();
@@ -132,7 +132,7 @@ namespace Torritix.GalveVex.Plugins
                             var camData = CreateCameraDataEx(driverObj, cameraUsbData, itemId);
                             if (camData == null)
                             {
-                                _log.Error("Failure during the Camera diagnostic");
+                                _log.Error(CameraDiagnostic.ErrorMessage);
                                 _log.Debug("GetAllCameraData: failed to get this product " + driverObj.PnPClass + ", skip to next.");
                                 continue;
                             }
@@ -144,7 +144,7 @@ namespace Torritix.GalveVex.Plugins
                         CameraDataEx camData = CreateCameraDataEx(driverObj, cameraUsbData, driverObj.DeviceId);
                         if (camData == null)
                         {
-                            _log.Error("Failure during the Camera diagnostic");
+                            _log.Error(CameraDiagnostic.ErrorMessage);
                             _log.Debug("GetAllCameraData: failed to get this product " + driverObj.PnPClass + ", skip to next.");
                             continue;
                         }
@@ -175,7 +175,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure during the Camera diagnostic");
+                _log.Error(CameraDiagnostic.ErrorMessage);
                 _log.Debug(ex, $"{nameof(GetValidCameraDevicesInfo)}: failures on Windows.Devices.Enumeration");
                 return [];
             }
@@ -298,7 +298,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the Camera Telemetry Data Collection.");
+                _log.Error(CameraDiagnostic.CollectErrorMessage);
                 _log.Debug(ex, $"Exception Occurred while getting USB Port Info.");
             }
             return Tuple.Create(0, USBVersion.USBNotSet, 0);
@@ -376,7 +376,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the Camera Telemetry Data Collection.");
+                _log.Error(CameraDiagnostic.CollectErrorMessage);
                 _log.Debug(ex, "While creating CameraDataEx.");
                 return null;
             }
