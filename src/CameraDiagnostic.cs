@@ -323,8 +323,7 @@ namespace Torritix.GalveVex.Plugins
                     int totalTests = System.Enum.GetValues(typeof(CameraTests)).Length;
                     List<string> testResults = new List<string>();
                     bool cameraDiagnosticExecuted = false;
-                    RunTestCallback RunCallback = null;
-                    RunCallback = new RunTestCallback((CallbackData cbd) =>
+                    RunTestCallback RunCallback = new RunTestCallback((CallbackData cbd) =>
                     {
                         progressData.Progress = cbd.PercentageComplete;
                         progress?.Report(progressData.Clone());

@@ -61,7 +61,7 @@ namespace Torritix.GalveVex.Plugins
                 if (cameras == null || cameras.Count == 0) return new List<CommodityDataCommonFormat>();
 
                 var data = new List<CommodityDataCommonFormat>(cameras.Count);
-                foreach (var cameraEx in cameras!)
+                foreach (var cameraEx in cameras)
                 {
                     var comData = CommodityDataCommonFormat.GetCommonType(new CameraDiagnosticResult().Metadata, cameraEx.Info, cameraEx.ItemId, cameraEx.IsTestable, CommodityType.NotSet);
                     data.Add(comData);
@@ -346,7 +346,7 @@ namespace Torritix.GalveVex.Plugins
 
                 var camData = new CameraDataEx
                 {
-                    ItemId = $"{"Webcam_" + deviceId}",
+                    ItemId = "Webcam_" + deviceId,
                 };
                 camData.Info = new CameraDeviceInfo()
                 {
